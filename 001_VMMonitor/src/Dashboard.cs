@@ -16,7 +16,7 @@ static readonly string Agreement=Path.Combine(Data.DirectoryPath,"agreement-v2.a
 internal static bool HasConsent{get{return File.Exists(Agreement);}}
 const string Conditions="VM Monitor хранит на этом ПК историю графиков и индекс имён и размеров файлов на локальных дисках. Устанавливайте программу с разрешения владельца компьютера. При привязке сверьте отпечаток ключа на телефоне. Подтверждённый телефон может просматривать статистику, менять ограничения видеокарт и выбранных программ. При включённом управлении он видит запущенные процессы и их нагрузку, может завершать процессы пользователя. Ему также доступно дерево локальных дисков, копирование, переименование, удаление файлов и папок и открытие их расположения на ПК. Телефон может выключить или перезагрузить ПК, а также назначить выключение по таймеру. Таймер можно отменить на ПК или телефоне. Управление можно остановить в настройках, а телефон отвязать в разделе «Устройства».";
 const double MiB=1_048_576;const int CoresPerPage=8;
-static App Shell{get{return(App)Current;}}
+static App Shell{get{return(App)Application.Current;}}
 bool DashboardVisible{get{return IsVisible&&WindowState!=WindowState.Minimized;}}
 readonly DispatcherTimer releaseTimer=new DispatcherTimer{Interval=TimeSpan.FromMinutes(1)},connectionTimer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};
 string updateStatus="";

@@ -7,6 +7,10 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using QRCoder;
 namespace VMMonitor {
+ /// <summary>
+ /// Confirmation and Matching are one state: Dashboard sets it while a phone waits for the fingerprint check, and the tile reads it.
+ /// </summary>
+ enum PairingPhase{Inactive,Code,Confirmation,Matching=Confirmation,Linked}
  sealed class PairingTile:FrameworkElement {
   static readonly DependencyProperty Convergence=DependencyProperty.Register("Convergence",typeof(double),typeof(PairingTile),new FrameworkPropertyMetadata(0.0,FrameworkPropertyMetadataOptions.AffectsRender));
   static readonly DependencyProperty Glow=DependencyProperty.Register("Glow",typeof(double),typeof(PairingTile),new FrameworkPropertyMetadata(1.0,FrameworkPropertyMetadataOptions.AffectsRender));

@@ -304,7 +304,7 @@ namespace VMMonitor
             {
                 if (file != null) UpdatePackage.RemoveTemporary(file);
                 window?.Finish();
-                Try(() => Write(Result, new { request = request, result = result, version = release, finished_at = Now, restart_required = restartRequired }));
+                Try(() => Write(Result, new { request = request, status = result, version = release, at = Now, restart_required = restartRequired }));
                 // The app is restarted only when setup is not stopping it and, in background mode,
                 // only if this session closed it.
                 if (!setupStop && !setupSignal.WaitOne(0) && (!background || stoppedOwner) && Program.CanMaintain(root))

@@ -1,0 +1,75 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+
+// Tests change process-wide environment variables, so none run in parallel.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VMMonitor.Tests
+{
+    /// <summary>
+    /// A loopback HTTP origin that answers every request with the given handler.
+    /// </summary>
+    internal sealed class Origin : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        public readonly string Address;
+
+        public Origin(Action<HttpListenerContext> handle)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Address = "http://127.0.0.1:" + port;
+            listener.Prefixes.Add(Address + "/");
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await listener.GetContextAsync(); }
+                    catch (Exception) { return; }
+                    try { handle(context); context.Response.Close(); }
+                    catch (Exception) { context.Response.Abort(); }
+                }
+            });
+        }
+
+        public static void Send(HttpListenerContext context, int status, byte[] body)
+        {
+            context.Response.StatusCode = status;
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body, 0, body.Length);
+        }
+
+        public void Dispose() => listener.Close();
+    }
+
+    internal static class Manifest
+    {
+        /// <summary>
+        /// A signed envelope as the update server sends it: the payload and its RSA-SHA256
+        /// signature by the development release key, both in base64.
+        /// </summary>
+        public static string Sign(object manifest)
+        {
+            byte[] payload = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(manifest));
+            using (var key = typeof(Manifest).Assembly.GetManifestResourceStream("test-release-key.xml"))
+            using (var reader = new System.IO.StreamReader(key))
+            using (var rsa = new RSACryptoServiceProvider())
+            {
+                rsa.FromXmlString(reader.ReadToEnd());
+                byte[] signature = rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                return new JavaScriptSerializer().Serialize(new { payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(signature) });
+            }
+        }
+
+        public static string Hex(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
+    }
+}
