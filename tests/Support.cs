@@ -51,6 +51,34 @@ namespace VMMonitor.Tests
         public void Dispose() => listener.Close();
     }
 
+    /// <summary>
+    /// A fixture profile: VMMON_DESKTOP_DATA points at a new temporary folder. Every variable set
+    /// through it gets its old value back, and the folder is removed, on Dispose.
+    /// </summary>
+    internal sealed class Fixture : IDisposable
+    {
+        private readonly System.Collections.Generic.Dictionary<string, string> saved = new System.Collections.Generic.Dictionary<string, string>();
+        public readonly string Folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+        public Fixture()
+        {
+            System.IO.Directory.CreateDirectory(Folder);
+            Set("VMMON_DESKTOP_DATA", Folder);
+        }
+
+        public void Set(string name, string value)
+        {
+            if (!saved.ContainsKey(name)) saved[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
+        public void Dispose()
+        {
+            foreach (var pair in saved) Environment.SetEnvironmentVariable(pair.Key, pair.Value);
+            System.IO.Directory.Delete(Folder, true);
+        }
+    }
+
     internal static class Manifest
     {
         /// <summary>
