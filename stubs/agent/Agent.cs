@@ -131,7 +131,9 @@ namespace VMMonitor
                     else throw new Failure(404, "Неизвестный запрос.");
                 }
                 catch (Failure failure) { status = failure.Status; answer = new { detail = failure.Message }; }
-                catch (Exception ex) when (!(ex is IOException)) { status = 400; answer = new { detail = "Некорректный запрос: " + ex.Message }; }
+                // The desktop hung up before its request was whole: nobody waits for an answer.
+                catch (IOException) { return; }
+                catch (Exception ex) { status = 400; answer = new { detail = "Некорректный запрос: " + ex.Message }; }
                 byte[] text = Encoding.UTF8.GetBytes(Json.Serialize(answer));
                 string reason = status == 200 ? "OK" : status == 401 ? "Unauthorized" : status == 404 ? "Not Found" : "Bad Request";
                 byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + " " + reason + "\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: " + text.Length + "\r\nConnection: close\r\n\r\n");
@@ -304,7 +306,7 @@ namespace VMMonitor
                     string fingerprint = Convert.ToString(data.TryGetValue("fingerprint", out object value) ? value : "");
                     if (fingerprint.Length != 12 || !fingerprint.All(Uri.IsHexDigit)) throw new Failure(400, "Отпечаток ключа должен состоять из 12 шестнадцатеричных цифр.");
                     invite = null;
-                    string name = Convert.ToString(data.TryGetValue("name", out object phone) ? phone : null) ?? "Телефон";
+                    string name = data.TryGetValue("name", out object phone) && phone != null ? Convert.ToString(phone) : "Телефон";
                     var request = new Dictionary<string, object>
                     {
                         { "id", Id() }, { "name", name }, { "fingerprint", fingerprint },
