@@ -16,13 +16,14 @@ namespace VMMonitor.Tests
     public class UpdateTests
     {
         private static readonly byte[] Installer = Encoding.ASCII.GetBytes("an installer of some length");
+        private static readonly byte[] Digest = SHA256.Create().ComputeHash(Installer);
 
         private static string Envelope(string version = "9.1.0", int versionCode = 90, long? size = null, string sha256 = null, string url = null)
         {
             return Manifest.Sign(new
             {
                 version, versionCode, size = size ?? Installer.Length,
-                sha256 = sha256 ?? Manifest.Hex(SHA256.Create().ComputeHash(Installer)),
+                sha256 = sha256 ?? Manifest.Hex(Digest),
                 url = url ?? Edition.UpdateOrigins[0] + "/downloads/VMMonitor-Windows-" + version + "-x64.msi"
             });
         }
@@ -40,7 +41,7 @@ namespace VMMonitor.Tests
                 UpdatePackage package = await UpdatePackage.CheckRoutes(client, origins);
                 Assert.Equal("9.1.0", package.Version);
                 Assert.Equal(Installer.Length, package.Size);
-                Assert.Equal(SHA256.Create().ComputeHash(Installer), package.Digest);
+                Assert.Equal(Digest, package.Digest);
 
                 // One changed byte of the signed payload breaks the signature.
                 var outer = Data.Parse(envelope);
