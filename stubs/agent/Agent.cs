@@ -1,8 +1,8 @@
 // Stand-in for the monitoring agent (agent\VMMonitorAgent.exe), which is not in this repository.
-// It answers the desktop's HTTP requests from memory: it measures this machine's CPU and memory
-// load, keeps pairing, devices, the journal, support messages and started programs, and takes the
-// phone's part through plain POSTs under /phone/. It reads no sensors, enforces no limits, has no
-// GPU control, relays nothing and shuts nothing down.
+// It answers the desktop's HTTP requests from memory: it measures this machine's CPU (overall and
+// per logical processor) and memory load, keeps pairing, devices, the journal, support messages
+// and started programs, and takes the phone's part through plain POSTs under /phone/. It reads no
+// sensors, enforces no limits, has no GPU control, relays nothing and shuts nothing down.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -76,6 +76,13 @@ namespace VMMonitor
             PerformanceCounter cpu = null;
             try { cpu = new PerformanceCounter("Processor", "% Processor Time", "_Total"); cpu.NextValue(); }
             catch (Exception) { cpu = null; }
+            PerformanceCounter[] cores = null;
+            try
+            {
+                cores = Enumerable.Range(0, Environment.ProcessorCount).Select(n => new PerformanceCounter("Processor", "% Processor Time", n.ToString())).ToArray();
+                foreach (var core in cores) core.NextValue();
+            }
+            catch (Exception) { cores = null; }
             var memory = new Microsoft.VisualBasic.Devices.ComputerInfo();
             while (true)
             {
@@ -83,6 +90,7 @@ namespace VMMonitor
                 // A value the platform can't give is left out.
                 var sample = new Dictionary<string, object> { { "ts", Now }, { "count", 1 } };
                 try { if (cpu != null) sample["cpu_percent"] = Math.Round(cpu.NextValue(), 1); } catch (Exception) { }
+                try { if (cores != null) sample["details"] = new Dictionary<string, object> { { "cpu", cores.Select(core => Math.Round(core.NextValue(), 1)).ToList() } }; } catch (Exception) { }
                 try { sample["ram_percent"] = Math.Round(100.0 * (memory.TotalPhysicalMemory - memory.AvailablePhysicalMemory) / memory.TotalPhysicalMemory, 1); } catch (Exception) { }
                 lock (Gate)
                 {
@@ -134,7 +142,9 @@ namespace VMMonitor
                 // The desktop hung up before its request was whole: nobody waits for an answer.
                 catch (IOException) { return; }
                 catch (Exception ex) { status = 400; answer = new { detail = "Некорректный запрос: " + ex.Message }; }
-                byte[] text = Encoding.UTF8.GetBytes(Json.Serialize(answer));
+                // The answer holds the live lists, so it is written out under the same lock.
+                byte[] text;
+                lock (Gate) text = Encoding.UTF8.GetBytes(Json.Serialize(answer));
                 string reason = status == 200 ? "OK" : status == 401 ? "Unauthorized" : status == 404 ? "Not Found" : "Bad Request";
                 byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + " " + reason + "\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: " + text.Length + "\r\nConnection: close\r\n\r\n");
                 try { stream.Write(header, 0, header.Length); stream.Write(text, 0, text.Length); }
@@ -170,6 +180,8 @@ namespace VMMonitor
         {
             // A timer whose deadline has passed just ends; the stand-in shuts nothing down.
             if (powerTimer != null && (long)powerTimer["deadline"] <= Now) powerTimer = null;
+            // One-hour access ends when its hour has passed.
+            Devices.RemoveAll(device => device["access_expires_at"] is long end && end <= Now);
             foreach (var ended in Targets.Where(pair => { try { return pair.Value.HasExited; } catch (Exception) { return true; } }).Select(pair => pair.Key).ToList())
                 Targets.Remove(ended);
         }
@@ -356,7 +368,7 @@ namespace VMMonitor
                 { "host", Environment.MachineName }, { "cpu", cpu }, { "ram", ram },
                 { "disks", new Dictionary<string, object> { { "partitions", partitions } } },
                 { "network", new Dictionary<string, object> { { "interfaces", System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Select(i => i.Name).ToList() } } },
-                { "history_details", false }
+                { "history_details", true }
             };
         }
     }
