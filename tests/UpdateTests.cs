@@ -1,3 +1,4 @@
+extern alias desktop;
 extern alias launcher;
 using System;
 using System.IO;
@@ -62,6 +63,11 @@ namespace VMMonitor.Tests
             Assert.Throws<InvalidDataException>(() => UpdatePackage.SignedPackage(Envelope(url: "https://elsewhere.invalid/downloads/VMMonitor-Windows-9.1.0-x64.msi")));
             Assert.Throws<InvalidDataException>(() => UpdatePackage.SignedPackage(Envelope(sha256: "not a digest")));
             Assert.Throws<InvalidDataException>(() => UpdatePackage.SignedPackage(Envelope(size: 536870913L)));
+
+            // A package under the desktop's update servers is one that the launcher may install too.
+            string shared = Envelope(url: desktop::VMMonitor.Edition.UpdateOrigins[0] + "/downloads/VMMonitor-Windows-9.1.0-x64.msi");
+            Assert.NotNull(UpdatePackage.SignedPackage(shared));
+            Assert.NotNull(desktop::VMMonitor.UpdatePackage.SignedPackage(shared));
         }
 
         [Fact]

@@ -15,10 +15,10 @@ namespace VMMonitor {
     internal static class Edition {
         public const string Name = "VM Monitor";
         public const string Key = "VMMonitor";
-        public const string Origin = "https://monitor.example";
+        public const string Origin = "https://vm.dalvovia.ru";
         public const string Privacy = "На ПК сохраняются измерения загрузки, температуры, дисковых и сетевых скоростей, имя ПК, привязки и журнал действий. Для связи с телефонами сервер monitor.example получает идентификатор ПК, имя, локальный адрес и порт, данные сетевого адаптера для пробуждения по локальной сети, отпечаток сертификата и диагностические показатели. Администраторы могут просматривать диагностические графики. Минутные диагностические измерения хранятся на сервере 30 дней. Привязанный телефон может получить сведения о выбранных владельцем программах, установленных лимитах и видеокартах. При подключении из внешней сети запросы телефона и ответы ПК проходят через сервер. Переписка со службой поддержки хранится на сервере 90 дней. Ключи доступа используются для проверки устройств. " + PairingPrivacy + " На телефоне кэш графиков очищается каждые три дня. Удаление истории доступно на ПК и привязанном телефоне. Запросы по данным и конфиденциальности принимает встроенная поддержка.";
         const string PairingPrivacy = "При привязке реле по публичному сетевому адресу определяет примерный регион выхода телефона в интернет и показывает его на телефоне и ПК. При VPN может отображаться регион его сервера. К ПК можно привязать один телефон одновременно, а без отметки «Запомнить устройство» доступ действует до одного часа. Индекс дисков хранится на ПК. При подключении через сервер запрошенные телефоном имена, размеры файлов и папок и команды управления ими проходят через этот сервер.";
-        public static readonly string[] UpdateOrigins = new[] { "https://updates.monitor.example", Origin };
+        public static readonly string[] UpdateOrigins = new[] { "https://updates-vm.dalvovia.ru", Origin };
         public static string Profile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalvoVia", Key);
         /// <summary>
         /// The environment variable replaces the whole path, not just the base folder under

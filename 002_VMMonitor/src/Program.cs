@@ -445,7 +445,7 @@ namespace VMMonitor
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException ||
                 ex is Win32Exception || ex is InvalidOperationException ||
                 ex is TimeoutException || ex is ArgumentException ||
-                ex is CryptographicException)
+                ex is CryptographicException || ex is InvalidDataException)
             {
                 // Only an interactive launch falls back to opening the desktop. Helpers,
                 // background runs and setup calls just report 1.
