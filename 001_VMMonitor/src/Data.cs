@@ -225,7 +225,7 @@ namespace VMMonitor
                 // If the error body cannot be read as JSON with a detail field, the message falls
                 // back to the HTTP status code.
                 try { explanation = Data.Parse(await response.Content.ReadAsStringAsync()).L("detail"); }
-                catch (InvalidOperationException) { }
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException) { }
                 throw new InvalidOperationException(string.IsNullOrWhiteSpace(explanation)
                     ? $"Агент вернул HTTP {(int)response.StatusCode}."
                     : explanation);
