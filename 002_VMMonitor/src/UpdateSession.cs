@@ -179,6 +179,8 @@ namespace VMMonitor
                     // Observing the fault of the abandoned check stops an unobserved task
                     // exception.
                     check.ContinueWith(t => { _ = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
+                    // A stop by setup ends the wait too, and is a cancellation, not a timeout.
+                    token.ThrowIfCancellationRequested();
                     throw new TimeoutException("Сервер обновлений не ответил вовремя.");
                 }
                 return await check;
