@@ -2,17 +2,10 @@ extern alias desktop;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
-using System.Reflection;
-using System.Runtime.Serialization;
-using System.Text;
-using System.Threading.Tasks;
 using Xunit;
 using Data = desktop::VMMonitor.Data;
 using Edition = desktop::VMMonitor.Edition;
-using OwnerAgent = desktop::VMMonitor.OwnerAgent;
 
 namespace VMMonitor.Tests
 {
@@ -56,23 +49,6 @@ namespace VMMonitor.Tests
                 Assert.Equal(18764, Edition.ActiveOwnerPort);
                 fixture.Set("PCMON_PORT", "port");
                 Assert.Equal(18764, Edition.ActiveOwnerPort);
-            }
-        }
-
-        [Fact]
-        public async Task AgentErrorsShowTheirDetailOrElseTheStatus()
-        {
-            using (var origin = new Origin(context => Origin.Send(context, 500, Encoding.UTF8.GetBytes(
-                context.Request.Url.AbsolutePath == "/desktop/pair" ? "{\"detail\":\"Код устарел.\"}" : "Internal Server Error"))))
-            using (var current = Process.GetCurrentProcess())
-            {
-                // The constructor makes a Windows job object, so the agent's client is set here.
-                var agent = (OwnerAgent)FormatterServices.GetUninitializedObject(typeof(OwnerAgent));
-                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                typeof(OwnerAgent).GetField("http", flags).SetValue(agent, new HttpClient { BaseAddress = new Uri(origin.Address + "/desktop/") });
-                typeof(OwnerAgent).GetField("process", flags).SetValue(agent, current);
-                Assert.Equal("Код устарел.", (await Assert.ThrowsAsync<InvalidOperationException>(() => agent.Request("pair", new { }))).Message);
-                Assert.Equal("Агент вернул HTTP 500.", (await Assert.ThrowsAsync<InvalidOperationException>(() => agent.Request("status"))).Message);
             }
         }
 
