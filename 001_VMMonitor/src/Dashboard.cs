@@ -165,7 +165,7 @@ var cpu=Map(hardware,"cpu");var cpuModel=Data.L(cpu,"model","Процессор"
 int logicalCores=Math.Max((int)Data.N(cpu,"cores_logical",0),rows.Select(r=>ArrayOf(Map(r,"details"),"cpu")?.Count??0).DefaultIfEmpty(0).Max());
 // The core page is clamped to the pages that exist, 8 cores per page. For example, 20 logical
 // cores give pages 0 to 2, because (20-1)/8 = 2. With 0 cores, (0-1)/8 truncates to 0.
-corePage=Math.Max(0,Math.Min(corePage,(logicalCores-1)/8));
+corePage=Math.Max(0,Math.Min(corePage,(logicalCores-1)/CoresPerPage));
 var gpus=group==2?Equipment("gpus"):group==3?Equipment("disks"):new Dictionary<string,string>();
 // The archive entry is added when history has an overall GPU value but no per-GPU details, which
 // happens with samples recorded without device breakdown.
@@ -178,7 +178,7 @@ if(paging.Length==0)paging=rows.Select(r=>Data.L(Map(Map(r,"details"),"paging"),
 var signature=Data.Serialize(new{group,cpu=cpuModel,cpuSpecs=CpuSpecs(cpu),memory=Data.N(ram,"total",0),memoryModel=MemoryModel(ram),net=iface,paging,logicalCores,showCores,corePage,gpus,selectedGpu,selectedDisk,gpuArchive});
 // The Characteristics group is always rebuilt because it holds no plots and reads the current
 // hardware snapshot directly.
-if(group==5||signature!=chartLayout){chartLayout=signature;metricPlots.Clear();chartCards.Children.Clear();switch(group){case 0:CpuCharts(cpu,cpuModel,logicalCores);break;case 1:AddChart(chartCards,MemoryModel(ram),Capacity(Data.N(ram,"total"))+" · занятая память","%",Flat("ram_percent","Используется","#82c8f3"));if(paging=="windows_pages"||paging=="linux_swap")PagingChart(paging);break;case 2:GpuCharts(gpus,gpuArchive);break;case 3:DiskCharts(gpus);break;case 4:AddChart(chartCards,iface,"Скорость входящего трафика","МиБ/с",Flat("net_down_bps","Приём","#70e5ad",1_048_576));AddChart(chartCards,iface,"Скорость исходящего трафика","МиБ/с",Flat("net_up_bps","Отправка","#82c8f3",1_048_576));break;case 5:Characteristics();break;}}
+if(group==5||signature!=chartLayout){chartLayout=signature;metricPlots.Clear();chartCards.Children.Clear();switch(group){case 0:CpuCharts(cpu,cpuModel,logicalCores);break;case 1:AddChart(chartCards,MemoryModel(ram),Capacity(Data.N(ram,"total"))+" · занятая память","%",Flat("ram_percent","Используется","#82c8f3"));if(paging=="windows_pages"||paging=="linux_swap")PagingChart(paging);break;case 2:GpuCharts(gpus,gpuArchive);break;case 3:DiskCharts(gpus);break;case 4:AddChart(chartCards,iface,"Скорость входящего трафика","МиБ/с",Flat("net_down_bps","Приём","#70e5ad",MiB));AddChart(chartCards,iface,"Скорость исходящего трафика","МиБ/с",Flat("net_up_bps","Отправка","#82c8f3",MiB));break;case 5:Characteristics();break;}}
 foreach(var plot in metricPlots)plot.Set(rows);
 }
 void PagingChart(string source){
@@ -198,10 +198,10 @@ var keys=Row();foreach(var item in series){var key=Look.Label("●  "+item.Name,
 }
 void CpuCharts(Dictionary<string,object> cpu,string model,int cores){
 var header=Row();var toggle=Look.Button(showCores?"Скрыть логические процессоры":"Подробнее · логические процессоры",()=>{showCores=!showCores;DrawHistory();},showCores);toggle.IsEnabled=cores>0;header.Children.Add(toggle);
-if(showCores&&cores>8){var prev=Look.Button("←",()=>{corePage--;DrawHistory();},false);prev.IsEnabled=corePage>0;prev.ToolTip="Предыдущие процессоры";var next=Look.Button("→",()=>{corePage++;DrawHistory();},false);next.IsEnabled=(corePage+1)*8<cores;next.ToolTip="Следующие процессоры";header.Children.Add(prev);var range=Look.Label((corePage*8+1)+"–"+Math.Min((corePage+1)*8,cores)+" из "+cores,13,"#eff7f3");range.VerticalAlignment=VerticalAlignment.Center;range.Margin=new Thickness(0,0,8,6);header.Children.Add(range);header.Children.Add(next);}
+if(showCores&&cores>CoresPerPage){var prev=Look.Button("←",()=>{corePage--;DrawHistory();},false);prev.IsEnabled=corePage>0;prev.ToolTip="Предыдущие процессоры";var next=Look.Button("→",()=>{corePage++;DrawHistory();},false);next.IsEnabled=(corePage+1)*CoresPerPage<cores;next.ToolTip="Следующие процессоры";header.Children.Add(prev);var range=Look.Label((corePage*CoresPerPage+1)+"–"+Math.Min((corePage+1)*CoresPerPage,cores)+" из "+cores,13,"#eff7f3");range.VerticalAlignment=VerticalAlignment.Center;range.Margin=new Thickness(0,0,8,6);header.Children.Add(range);header.Children.Add(next);}
 chartCards.Children.Add(header);
 AddChart(chartCards,model,CpuSpecs(cpu)+"     Загрузка","%",Flat("cpu_percent","Все потоки","#70e5ad"));
-if(showCores){var grid=new System.Windows.Controls.Primitives.UniformGrid{Columns=2};for(int i=corePage*8;i<Math.Min(cores,(corePage+1)*8);i++){int n=i;AddChart(grid,model,"Логический процессор "+(n+1),"%",new Series("Загрузка","#70e5ad",sample=>CoreValue(sample,n),true));}chartCards.Children.Add(grid);}
+if(showCores){var grid=new System.Windows.Controls.Primitives.UniformGrid{Columns=2};for(int i=corePage*CoresPerPage;i<Math.Min(cores,(corePage+1)*CoresPerPage);i++){int n=i;AddChart(grid,model,"Логический процессор "+(n+1),"%",new Series("Загрузка","#70e5ad",sample=>CoreValue(sample,n),true));}chartCards.Children.Add(grid);}
 AddChart(chartCards,model,CpuSpecs(cpu)+"     Температура","°C",Flat("cpu_temp_c","Процессор","#eaba75"));
 }
 void ChooseDevices(Dictionary<string,string> devices,string selected,Action<string> choose){
@@ -228,9 +228,9 @@ void DiskCharts(Dictionary<string,string> disks){
 var devices=disks.ToDictionary(k=>k.Key,k=>k.Value==k.Key?k.Key:k.Value+" · "+k.Key);devices[""]="Все диски";
 string id=selectedDisk!=null&&devices.ContainsKey(selectedDisk)?selectedDisk:devices.Keys.First();
 ChooseDevices(devices,id,key=>selectedDisk=key);string name=devices[id];
-if(id==""){AddChart(chartCards,name,"Скорость","МиБ/с",Flat("disk_read_bps","Чтение","#70e5ad",1_048_576),Flat("disk_write_bps","Запись","#82c8f3",1_048_576));AddChart(chartCards,name,"Операции в секунду","IOPS",Flat("disk_read_iops","Чтение"),Flat("disk_write_iops","Запись","#82c8f3"));AddChart(chartCards,name,"Занятое пространство","%",Flat("storage_percent","Занято","#eaba75"));return;}
+if(id==""){AddChart(chartCards,name,"Скорость","МиБ/с",Flat("disk_read_bps","Чтение","#70e5ad",MiB),Flat("disk_write_bps","Запись","#82c8f3",MiB));AddChart(chartCards,name,"Операции в секунду","IOPS",Flat("disk_read_iops","Чтение"),Flat("disk_write_iops","Запись","#82c8f3"));AddChart(chartCards,name,"Занятое пространство","%",Flat("storage_percent","Занято","#eaba75"));return;}
 AddChart(chartCards,name,"Активное время","%",Device("disks",id,"busy_percent","Активность"));
-AddChart(chartCards,name,"Скорость","МиБ/с",Device("disks",id,"read_bps","Чтение","#70e5ad",1_048_576),Device("disks",id,"write_bps","Запись","#82c8f3",1_048_576));
+AddChart(chartCards,name,"Скорость","МиБ/с",Device("disks",id,"read_bps","Чтение","#70e5ad",MiB),Device("disks",id,"write_bps","Запись","#82c8f3",MiB));
 AddChart(chartCards,name,"Операции в секунду","IOPS",Device("disks",id,"read_iops","Чтение"),Device("disks",id,"write_iops","Запись","#82c8f3"));
 AddChart(chartCards,name,"Температура диска","°C",Device("disks",id,"temp_c","Датчик","#eaba75"));
 AddChart(chartCards,name,"Средняя задержка завершённых операций","мс",Device("disks",id,"read_latency_ms","Чтение"),Device("disks",id,"write_latency_ms","Запись","#82c8f3"));
@@ -724,7 +724,7 @@ if(loadingLimits&&!userInitiated)return;loadingLimits=true;int request=++resourc
 try{
 var next=await agent.Request("resources");
 if(finished||request!=resourceRequest)return;
-string next_=Data.Serialize(next);bool changed=next_!=resourceState;
+string serialized=Data.Serialize(next);bool changed=serialized!=resourceState;
 resources=next;
 // Each nonzero CPU or memory limit on a target counts as one limit, as does each GPU waiting for
 // restoration. For example, a target with both limits plus one such GPU gives 3.
@@ -735,7 +735,7 @@ RefreshTray();
 // Reads as "(the user asked, or the data changed, and no text box has focus) or the user asked". A
 // background change never rebuilds the list while the user is typing in a limit field, but an
 // explicit refresh always does.
-if(tab==5){if((userInitiated||changed)&&!(Keyboard.FocusedElement is TextBox)||userInitiated){resourceState=next_;RenderResources();}resourcesStamp.Text="Обновлено "+DateTime.Now.ToString("HH:mm:ss");}
+if(tab==5){if((userInitiated||changed)&&!(Keyboard.FocusedElement is TextBox)||userInitiated){resourceState=serialized;RenderResources();}resourcesStamp.Text="Обновлено "+DateTime.Now.ToString("HH:mm:ss");}
 }catch(Exception exception){if(request!=resourceRequest)return;if(tab==5&&resourcesStamp!=null)resourcesStamp.Text="Список ресурсов недоступен · "+exception.Message;if(userInitiated)throw;}
 finally{if(request==resourceRequest)loadingLimits=false;}
 }
