@@ -529,7 +529,7 @@ string value=Data.L(pair,"code","");int left=(int)Math.Ceiling(Data.N(pair,"expi
 bool live=left>0&&value.Length==6;bool unconfirmed=pending.Count>0&&!linked;
 pairHeading.Text=unconfirmed?"Подтвердите сопряжение":linked?"Этот компьютер":"Привязать телефон";
 pairGuide.Visibility=unconfirmed||linked?Visibility.Collapsed:Visibility.Visible;
-PairingPhase phase=unconfirmed?PairingPhase.Confirmation:linked?PairingPhase.Linked:live?PairingPhase.Code:PairingPhase.Inactive;
+PairingPhase phase=unconfirmed?PairingPhase.Matching:linked?PairingPhase.Linked:live?PairingPhase.Code:PairingPhase.Inactive;
 qr.SetState(live&&!linked?Data.L(pair,"url",""):null,phase);
 // A six-character code is shown as two groups of three. For example, "123456" is shown as "123
 // 456".

@@ -8,9 +8,9 @@ using System.Windows.Media.Imaging;
 using QRCoder;
 namespace VMMonitor {
  /// <summary>
- /// Confirmation and Matching are one state: Dashboard sets it while a phone waits for the fingerprint check, and the tile reads it.
+ /// Matching means a phone waits for the fingerprint check.
  /// </summary>
- enum PairingPhase{Inactive,Code,Confirmation,Matching=Confirmation,Linked}
+ enum PairingPhase{Inactive,Code,Matching,Linked}
  sealed class PairingTile:FrameworkElement {
   static readonly DependencyProperty Convergence=DependencyProperty.Register("Convergence",typeof(double),typeof(PairingTile),new FrameworkPropertyMetadata(0.0,FrameworkPropertyMetadataOptions.AffectsRender));
   static readonly DependencyProperty Glow=DependencyProperty.Register("Glow",typeof(double),typeof(PairingTile),new FrameworkPropertyMetadata(1.0,FrameworkPropertyMetadataOptions.AffectsRender));
