@@ -79,7 +79,7 @@ namespace VMMonitor {
    // Engaged brackets close in from 13 to 5 units around the code, matching the fixed 5 used while
    // idle.
    code.Inflate(engaged?13-8*convergence:5,engaged?13-8*convergence:5);
-   if(engaged){dc.PushOpacity((double)GetValue(Glow));Corners(dc,code,Halo,17+9*convergence);dc.Pop();}
+   if(engaged){dc.PushOpacity(glow);Corners(dc,code,Halo,17+9*convergence);dc.Pop();}
    Corners(dc,code,engaged?HotCorner:ColdCorner,engaged?17+9*convergence:15);
   }
   static void Corners(DrawingContext dc,Rect rect,Pen pen,double length){for(int i=0;i<4;i++){int sx=i%2==0?1:-1,sy=i<2?1:-1;var p=new Point(sx==1?rect.Left:rect.Right,sy==1?rect.Top:rect.Bottom);dc.DrawLine(pen,p,new Point(p.X+sx*length,p.Y));dc.DrawLine(pen,p,new Point(p.X,p.Y+sy*length));}}
