@@ -70,7 +70,7 @@ namespace VMMonitor {
                 largest *= scale;
             }
             if (unit == "%") max = 100;
-            else { double base2 = Math.Pow(10, Math.Floor(Math.Log10(largest > 0 ? largest : 1))); max = Math.Max(base2, Math.Ceiling(largest / base2) * base2); if (unit == "°C") max = Math.Max(60, max); if (unit == "IOPS") max = Math.Max(1, max); }
+            else { double magnitude = Math.Pow(10, Math.Floor(Math.Log10(largest > 0 ? largest : 1))); max = Math.Max(magnitude, Math.Ceiling(largest / magnitude) * magnitude); if (unit == "°C") max = Math.Max(60, max); if (unit == "IOPS") max = Math.Max(1, max); }
             selected = -1;
             // A pinned time survives a data refresh only if it still falls inside the new range.
             // It then moves to the nearest row by timestamp; otherwise the pin is cleared.
@@ -261,7 +261,7 @@ namespace VMMonitor {
                 // The agent must restore the original settings before its state files are deleted.
                 // A non-zero exit code throws here, so nothing below runs and the state stays in
                 // place for another attempt.
-                using (Process complete = Process.Start(info)) { complete.WaitForExit(); if (complete.ExitCode != 0) throw new IOException("Не удалось восстановить исходные настройки. Проверьте ограничения и подключение устройств."); }
+                using (Process restore = Process.Start(info)) { restore.WaitForExit(); if (restore.ExitCode != 0) throw new IOException("Не удалось восстановить исходные настройки. Проверьте ограничения и подключение устройств."); }
                 foreach (string name in new[] { "access.sqlite", "access.sqlite-shm", "access.sqlite-wal", "access.sqlite-journal", "lan-certificate.pem", "lan-encrypted-key.pem", "agent.log", "agent.log.1", "agent.log.2" }) RemoveFile(agent, name);
                 RemoveIfEmpty(agent);
             }
