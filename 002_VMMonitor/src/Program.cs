@@ -353,13 +353,13 @@ namespace VMMonitor
             if (request.Length == 0 || string.IsNullOrWhiteSpace(root) ||
                 !Path.IsPathRooted(root)) return 2;
             root = Path.GetFullPath(root);
-            string desktop = Path.Combine(root, Name);
+            string launcher = Path.Combine(root, Name);
             string target = Path.Combine(root, "VMMonitor.exe");
-            if (!File.Exists(desktop) || !File.Exists(target) ||
+            if (!File.Exists(launcher) || !File.Exists(target) ||
                 !CanMaintain(root)) return 2;
             // The helper only runs from the cache path named after the hash
             // of the installed launcher, with matching contents.
-            string hash = Hash(desktop);
+            string hash = Hash(launcher);
             // The helper must run from the cache folder named after the installed launcher's hash,
             // and its own bytes must produce that same hash. A stale or foreign copy returns 2.
             if (!Self.Equals(WorkerPath(hash), StringComparison.OrdinalIgnoreCase) ||
