@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -51,7 +52,7 @@ namespace VMMonitor
             byte[] bytes = Field(s, 2);
             // DER adds a leading zero byte to keep positive integers from looking negative;
             // RSAParameters expects unsigned big-endian bytes, so it is dropped.
-            return bytes.Length > 1 && bytes[0] == 0 ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(bytes, 1)) : bytes;
+            return bytes.Length > 1 && bytes[0] == 0 ? bytes.Skip(1).ToArray() : bytes;
         }
 
         /// <summary>
@@ -138,12 +139,12 @@ namespace VMMonitor
             string hash = Data.L(d, "sha256", "");
             // 64 hex digits make the 32 bytes of a SHA-256 digest; for example "0a1b..." becomes
             // bytes 0x0A, 0x1B and so on.
-            if (hash.Length != 64 || !System.Linq.Enumerable.All(hash, Uri.IsHexDigit))
+            if (hash.Length != 64 || !hash.All(Uri.IsHexDigit))
                 throw new InvalidDataException("Некорректная контрольная сумма.");
             return new UpdatePackage
             {
                 Version = version.ToString(), VersionCode = code, Url = url, Size = size,
-                Digest = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, 32), i => Convert.ToByte(hash.Substring(i * 2, 2), 16)))
+                Digest = Enumerable.Range(0, 32).Select(i => Convert.ToByte(hash.Substring(i * 2, 2), 16)).ToArray()
             };
         }
 
@@ -328,7 +329,7 @@ namespace VMMonitor
                     hash.TransformFinalBlock(buffer, 0, 0);
                     // The file is re-hashed from disk after download, so the check covers what was
                     // actually written.
-                    if (verified != Size || !System.Linq.Enumerable.SequenceEqual(hash.Hash, Digest))
+                    if (verified != Size || !hash.Hash.SequenceEqual(Digest))
                         throw new CryptographicException("Контрольная сумма установщика не совпала.");
                 }
                 token.ThrowIfCancellationRequested();
