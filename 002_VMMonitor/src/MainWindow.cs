@@ -54,11 +54,10 @@ internal sealed class BlackHoleScene : System.Windows.FrameworkElement, IDisposa
         public GeometryLayer(DrawingGroup drawing)
         {
             source = drawing;
-            Rect baseBounds = source.Bounds;
+            bounds = source.Bounds;
             // A small margin around the drawing bounds is added to the bitmap, which is drawn back
             // over the same inflated rectangle.
-            baseBounds.Inflate(0.025, 0.025);
-            bounds = baseBounds;
+            bounds.Inflate(0.025, 0.025);
         }
 
         public void Paint(DrawingContext dc, double density, bool settled)
@@ -121,7 +120,7 @@ internal sealed class BlackHoleScene : System.Windows.FrameworkElement, IDisposa
         // toward 0.38, with a maximum of 1.38.
         Random random = new Random(1709);
         for (int i = 0; i < starPositions.Length; i++) {
-            starPositions[i] = new Point(random.NextDouble(), random.NextDouble()); starRadii[i] = 0.38 + Math.Pow(random.NextDouble(), 4.0) * 1.0;
+            starPositions[i] = new Point(random.NextDouble(), random.NextDouble()); starRadii[i] = 0.38 + Math.Pow(random.NextDouble(), 4.0);
         }
         DrawingGroup composite = new DrawingGroup();
         using (DrawingContext dc = composite.Open()) {
